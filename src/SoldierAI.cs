@@ -551,7 +551,7 @@ public class SoldierAI : MonoBehaviour, IEnemyDamageable
             lastSeenPosition = playerTransform.position;
             memoryUntil = Time.time + memoryDuration;
             if (squad != null) squad.ReportContact(
-                this, lastSeenPosition, lastSeenDirection, forced: true);
+                this, lastSeenPosition, lastSeenDirection, immediate: true);
         }
         if (health > 0f) return;
         // Set directly because Update stops at IsDead, so the SetState resets are not needed.

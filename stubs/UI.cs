@@ -1,0 +1,85 @@
+// Stand-in for the Unity engine (not Unity's code): UI components as holders of their data, button
+// clicks, the event system's selection, and UnityEvent.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public int sortingOrder { get; set; }
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => listeners.Add(call);
+        public void Invoke()
+        {
+            foreach (UnityAction call in listeners.ToArray()) call();
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+    }
+
+    public class Image : Graphic { }
+
+    public class Text : Graphic
+    {
+        public string text { get; set; } = "";
+        public int fontSize { get; set; } = 14;
+        public TextAnchor alignment { get; set; }
+        public Font font { get; set; }
+    }
+
+    public class Button : MonoBehaviour, IPointerClickHandler
+    {
+        public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public bool interactable { get; set; } = true;
+
+        /// <summary>Runs onClick when the button's object is active and it is interactable.</summary>
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (isActiveAndEnabled && interactable) onClick.Invoke();
+        }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public interface IPointerClickHandler
+    {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
+    public class PointerEventData
+    {
+        public PointerEventData(EventSystem eventSystem) { }
+    }
+
+    public class EventSystem : MonoBehaviour
+    {
+        /// <summary>The last enabled one.</summary>
+        public static EventSystem current => Runtime.FindAll<EventSystem>().LastOrDefault(e => e.enabled);
+        public GameObject currentSelectedGameObject { get; private set; }
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+    }
+}

@@ -1,0 +1,68 @@
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+// The engine stand-in is one process-wide world, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Starts the example's scenes and plays them frame by frame, as the example's commands do.</summary>
+internal static class Play
+{
+    public const float Frame = 1f / 60f;
+
+    public static void Start(string scene = "SampleScene")
+    {
+        UnityEngine.Random.InitState(1);
+        Scenes.Register();
+        EngineHost.Start(scene);
+        EngineHost.PlugInDevices();
+        Frames(1);
+    }
+
+    /// <summary>Starts the level with a difficulty and ability chosen, as the new-game screen stores them.</summary>
+    public static void Level(GameDifficulty difficulty, CreatureAbility ability)
+    {
+        Start("MainMenu");
+        NewGameSettings.Select(difficulty, ability);
+        SceneManager.LoadSceneAsync("SampleScene");
+        Frames(2);
+    }
+
+    public static void Frames(int count)
+    {
+        for (int i = 0; i < count; i++) EngineHost.RunFrame(Frame);
+    }
+
+    public static void Seconds(float seconds) => Frames(Mathf.RoundToInt(seconds / Frame));
+
+    public static void Hold(ButtonControl control, bool pressed = true) => EngineHost.SetPressed(control, pressed);
+
+    public static void Click(string name) =>
+        GameObject.Find(name).GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+
+    public static T Find<T>(string name) => GameObject.Find(name).GetComponent<T>();
+
+    public static T Get<T>(object target, string field)
+    {
+        for (System.Type type = target.GetType(); type != null; type = type.BaseType)
+        {
+            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (info != null) return (T)info.GetValue(target);
+        }
+        throw new System.MissingFieldException(field);
+    }
+
+    public static GameObject Player => Object.FindFirstObjectByType<PlayerHealth>().gameObject;
+
+    /// <summary>Every UI text now on screen.</summary>
+    public static string Screen()
+    {
+        System.Text.StringBuilder texts = new System.Text.StringBuilder();
+        foreach (Text text in Object.FindObjectsByType<Text>(FindObjectsSortMode.None)) texts.AppendLine(text.text);
+        return texts.ToString();
+    }
+}
