@@ -66,3 +66,25 @@ internal static class Play
         return texts.ToString();
     }
 }
+
+/// <summary>Bites with the left mouse button, as a player holding it for one frame.</summary>
+internal static class Bite
+{
+    public static void Once()
+    {
+        Play.Hold(Mouse.current.leftButton);
+        Play.Frames(1);
+        Play.Hold(Mouse.current.leftButton, false);
+        Play.Seconds(0.2f);
+    }
+
+    /// <summary>Stops the roaming worker just ahead of the player and bites it once.</summary>
+    public static EnemyManager Worker(Transform player)
+    {
+        EnemyManager worker = Play.Find<EnemyManager>("Roaming Worker");
+        worker.StopEnemy();
+        worker.transform.position = player.position + player.forward * 1.2f;
+        Once();
+        return worker;
+    }
+}
