@@ -49,7 +49,7 @@ namespace UnityEngine.UI
         public Font font { get; set; }
     }
 
-    public class Button : MonoBehaviour, IPointerClickHandler
+    public class Button : MonoBehaviour
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
@@ -65,11 +65,6 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.EventSystems
 {
-    public interface IPointerClickHandler
-    {
-        void OnPointerClick(PointerEventData eventData);
-    }
-
     public class PointerEventData
     {
         public PointerEventData(EventSystem eventSystem) { }

@@ -45,7 +45,7 @@ public class PlayerTests
 
         EngineHost.MoveMouse(new Vector2(450f, 0f));
         Play.Frames(1);
-        Assert.Equal(90f, player.eulerAngles.y, 1);
+        Assert.Equal(1f, player.forward.x, 3);
 
         player.position = new Vector3(-5f, 0f, 0f);
         Play.Hold(Keyboard.current.spaceKey);
