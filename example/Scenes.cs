@@ -192,6 +192,16 @@ public static class Scenes
         GameObject zone = Create("Generator Room " + (room + 1), RoomCentres[room]);
         GameObject generator = Create("Generator", Vector3.zero, zone.transform, typeof(GeneratorHealth));
         Box(generator, new Vector3(0f, 1f, 0f), new Vector3(1.5f, 2f, 1.5f));
+        // Walls 4 m high around the room, with a 4 m doorway in the middle of the south wall.
+        (Vector3 center, Vector3 size)[] walls =
+        {
+            (new Vector3(0f, 2f, 6f), new Vector3(24f, 4f, 0.5f)),
+            (new Vector3(-12f, 2f, 0f), new Vector3(0.5f, 4f, 12f)),
+            (new Vector3(12f, 2f, 0f), new Vector3(0.5f, 4f, 12f)),
+            (new Vector3(-7f, 2f, -6f), new Vector3(10f, 4f, 0.5f)),
+            (new Vector3(7f, 2f, -6f), new Vector3(10f, 4f, 0.5f)),
+        };
+        foreach (var (center, size) in walls) Box(Create("Room Wall", Vector3.zero, zone.transform), center, size);
 
         GameObject squad = Create("Squad", new Vector3(0f, 0f, -3f), zone.transform);
         squad.AddComponent<RandomGeneratorGuards>();

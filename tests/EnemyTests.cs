@@ -70,6 +70,8 @@ public class EnemyTests
         Play.Start();
         SoldierAI soldier = Play.Find<SoldierAI>("Soldier 1.1");
         PlayerHealth health = Play.Player.GetComponent<PlayerHealth>();
+        Vector3 centre = Room(1).transform.position;
+        soldier.transform.SetPositionAndRotation(centre + new Vector3(-10f, 0f, -2f), Quaternion.LookRotation(Vector3.right));
         StandBefore(soldier.transform, 16f);
         Play.Frames(1);
         Assert.True(soldier.IsPlayerVisible);

@@ -58,8 +58,9 @@ public class WorkerAndSquadTests
     public void OneSoldiersContactAlertsTheWholeSquad()
     {
         Play.Start();
-        SoldierAI spotter = Play.Find<SoldierAI>("Soldier 1.1");
-        PlayerAt(spotter.transform.position + spotter.transform.forward * 12f);
+        SoldierAI spotter = Play.Find<SoldierAI>("Soldier 1.2");
+        spotter.transform.rotation = Quaternion.identity;
+        PlayerAt(spotter.transform.position + spotter.transform.forward * 5f);
         Play.Frames(2);
         Assert.True(Squad(1).IsAlerted);
         foreach (SoldierAI member in Squad(1).GetComponentsInChildren<SoldierAI>())
