@@ -17,7 +17,7 @@ namespace Cysharp.Threading.Tasks
         /// Resumes in the frame loop once that much game time has passed, or throws
         /// OperationCanceledException once cancelled.
         /// </summary>
-        public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, CancellationToken cancellationToken = default) =>
+        public static UniTask Delay(int millisecondsDelay, CancellationToken cancellationToken = default) =>
             new UniTask(Time.time + millisecondsDelay / 1000f, cancellationToken);
 
         public Awaiter GetAwaiter() => new Awaiter(due, token);
