@@ -31,7 +31,12 @@ public static class Program
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
-            if (!Execute(line.Split(' ', StringSplitOptions.RemoveEmptyEntries))) break;
+            Execute(line.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            if (EngineHost.QuitRequested)
+            {
+                Console.WriteLine("quit");
+                break;
+            }
         }
     }
 
@@ -47,8 +52,7 @@ public static class Program
         _ => null,
     };
 
-    /// <summary>Runs one command; false once the game has quit.</summary>
-    private static bool Execute(string[] words)
+    private static void Execute(string[] words)
     {
         string argument = words.Length > 1 ? words[1] : "";
         switch (words[0])
@@ -59,13 +63,9 @@ public static class Program
                     EngineHost.RunFrame(1f / 60f);
                     foreach (ButtonControl control in tapped) EngineHost.SetPressed(control, false);
                     tapped.Clear();
-                    if (EngineHost.QuitRequested)
-                    {
-                        Console.WriteLine("quit");
-                        return false;
-                    }
+                    if (EngineHost.QuitRequested) break;
                 }
-                return true;
+                return;
             case "hold":
             case "release":
             case "tap":
@@ -73,24 +73,23 @@ public static class Program
                 if (key == null) Console.WriteLine("unknown key " + argument);
                 else EngineHost.SetPressed(key, words[0] != "release");
                 if (key != null && words[0] == "tap") tapped.Add(key);
-                return true;
+                return;
             case "mouse":
                 EngineHost.MoveMouse(new Vector2(Number(argument), Number(words[2])));
-                return true;
+                return;
             case "click":
                 Button button = GameObject.Find(string.Join(' ', words.Skip(1)))?.GetComponent<Button>();
                 if (button == null) Console.WriteLine("no button " + string.Join(' ', words.Skip(1)));
                 else button.OnPointerClick(new PointerEventData(EventSystem.current));
-                return true;
+                return;
             case "screen":
                 PrintScreen();
-                return true;
+                return;
             case "status":
                 PrintStatus();
-                return true;
+                return;
         }
         Console.WriteLine("unknown command " + words[0]);
-        return true;
     }
 
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
