@@ -287,7 +287,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool awoken, started, live;
-        [NonSerialized] internal int sequence;
 
         /// <summary>Runs to the first yield at once; `yield return null` resumes next frame after Update.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
