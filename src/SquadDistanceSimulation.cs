@@ -12,7 +12,7 @@ using UnityEngine.AI;
 public class SquadDistanceSimulation : MonoBehaviour
 {
     [SerializeField, Min(1f)] private float sleepDistance = 60f;
-    [Tooltip("Shorter than the sleep distance, so the squad does not flicker at the border")]
+    [Tooltip("Короче дистанции сна, чтобы отряд не засыпал и не просыпался на самой границе")]
     [SerializeField, Min(1f)] private float wakeDistance = 45f;
 
     private readonly List<SoldierAI> roster = new List<SoldierAI>();
