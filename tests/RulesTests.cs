@@ -111,4 +111,41 @@ public class RulesTests
         Assert.False(cursor.Travelling);
         Assert.Equal(new Vector3(4f, 0f, 10f), cursor.Destination);
     }
+
+    [Fact]
+    public void DeathScreenStartsOneLoadOnly()
+    {
+        Play.Start();
+        Play.Player.GetComponent<PlayerHealth>().TakeDamage(1000f);
+        DeathScreen screen = Play.Player.GetComponent<DeathScreen>();
+        screen.Retry();
+        Assert.False(Play.Find<UnityEngine.UI.Button>("Return to Menu").interactable);
+        screen.ReturnToMenu();
+        Play.Frames(1);
+        Assert.Equal("SampleScene", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void DisabledLightBudgetLeavesEveryLightOff()
+    {
+        Play.Start();
+        Object.FindFirstObjectByType<CeilingLightBudget>().enabled = false;
+        foreach (Light light in Object.FindObjectsByType<Light>(FindObjectsSortMode.None)) Assert.False(light.enabled);
+    }
+
+    [Fact]
+    public void TornOffLimbIsLeftOutOfTheRagdoll()
+    {
+        Play.Start();
+        EnemyManager worker = Play.Find<EnemyManager>("Roaming Worker");
+        Limb[] limbs = worker.GetComponentsInChildren<Limb>();
+        limbs[2].Detach(limbs[2].transform.position, Vector3.forward);
+        worker.TakeDamage(200f, limbs[0].transform.position, Vector3.forward);
+        Assert.True(limbs[2].GetComponent<Rigidbody>().isKinematic);
+        Assert.False(limbs[2].GetComponent<Rigidbody>().detectCollisions);
+        Assert.False(limbs[2].GetComponent<Collider>().enabled);
+        Assert.False(limbs[1].GetComponent<Rigidbody>().isKinematic);
+        Assert.True(limbs[1].GetComponent<Rigidbody>().linearVelocity.sqrMagnitude > 0f);
+        Assert.False(limbs[1].GetComponent<Collider>().isTrigger);
+    }
 }
