@@ -78,9 +78,7 @@ public static class Program
                 EngineHost.MoveMouse(new Vector2(Number(argument), Number(words[2])));
                 return;
             case "click":
-                Button button = GameObject.Find(string.Join(' ', words.Skip(1)))?.GetComponent<Button>();
-                if (button == null) Console.WriteLine("no button " + string.Join(' ', words.Skip(1)));
-                else button.OnPointerClick(new PointerEventData(EventSystem.current));
+                if (!Click(string.Join(' ', words.Skip(1)))) Console.WriteLine("no button " + string.Join(' ', words.Skip(1)));
                 return;
             case "screen":
                 PrintScreen();
@@ -90,6 +88,18 @@ public static class Program
                 return;
         }
         Console.WriteLine("unknown command " + words[0]);
+    }
+
+    /// <summary>
+    /// Clicks the button whose object is called name, as the mouse does: only a button on a canvas
+    /// with a GraphicRaycaster takes the click. False when there is no such button.
+    /// </summary>
+    public static bool Click(string name)
+    {
+        Button button = GameObject.Find(name)?.GetComponent<Button>();
+        if (button == null || button.GetComponentInParent<Canvas>()?.GetComponent<GraphicRaycaster>() == null) return false;
+        button.OnPointerClick(new PointerEventData(EventSystem.current));
+        return true;
     }
 
     private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
@@ -142,6 +152,8 @@ public static class Program
             bool dark = block.GetColor("_EmissionColor").Equals(Color.black);
             Console.WriteLine($"lamp {lamp.name}: powered {YesNo(lamp.IsPowered)}, lit {YesNo(lamp.GetComponentInChildren<Light>().enabled)}, glow {(dark ? "off" : "on")}");
         }
+        GameObject barrel = GameObject.Find("Barrel");
+        if (barrel != null) Console.WriteLine($"barrel {barrel.transform.position} velocity {barrel.GetComponent<Rigidbody>().linearVelocity}");
         GeneratorObjectives objectives = Object.FindFirstObjectByType<GeneratorObjectives>();
         if (objectives != null) Console.WriteLine($"generators destroyed {objectives.DestroyedCount} / {objectives.TotalCount}");
     }

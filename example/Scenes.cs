@@ -80,7 +80,7 @@ public static class Scenes
     {
         Console.WriteLine("scene MainMenu loaded");
         new GameObject("EventSystem", typeof(EventSystem));
-        GameObject canvas = new GameObject("Menu Canvas", typeof(RectTransform), typeof(Canvas));
+        GameObject canvas = new GameObject("Menu Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
         Button play = MenuButton(canvas.transform, "Play", "Играть", new Vector2(0, 80));
         Button tips = MenuButton(canvas.transform, "Tips", "Советы", new Vector2(0, 0));
         Button quit = MenuButton(canvas.transform, "Quit", "Выход", new Vector2(0, -80));
@@ -99,6 +99,10 @@ public static class Scenes
         Box(Create("Ground", Vector3.zero), new Vector3(0f, -0.5f, 0f), new Vector3(500f, 1f, 500f));
         Box(Create("Wall", new Vector3(4f, 0f, 0f)), new Vector3(0f, 1.4f, 0f), new Vector3(1f, 2.8f, 8f));
         Box(Create("Ceiling", new Vector3(2f, 2.8f, 0f)), new Vector3(0f, 0.25f, 0f), new Vector3(4f, 0.5f, 8f));
+        // A light barrel ahead and to the left of the start, for the bite to push.
+        GameObject barrel = Create("Barrel", new Vector3(-1.5f, 0.5f, 1.5f), null, typeof(Rigidbody));
+        Box(barrel, Vector3.zero, new Vector3(0.6f, 1f, 0.6f));
+        barrel.GetComponent<Rigidbody>().mass = 5f;
 
         GameObject player = BuildPlayer();
         Camera view = player.GetComponentInChildren<Camera>();

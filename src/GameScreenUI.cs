@@ -8,11 +8,12 @@ using UnityEngine.UI;
 public static class GameScreenUI
 {
     /// <summary>
-    /// A screen-space overlay canvas drawn above the HUD, with a dark image over the whole screen.
+    /// A screen-space overlay canvas drawn above the HUD, with a dark image over the whole screen
+    /// and a raycaster, so that its buttons take mouse clicks.
     /// </summary>
     public static GameObject Overlay(string name)
     {
-        GameObject overlay = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(Image));
+        GameObject overlay = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster), typeof(Image));
         Canvas canvas = overlay.GetComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         // The HUD canvas keeps the default order 0, so any higher order draws on top of it.

@@ -97,7 +97,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
 
         public void GetPropertyBlock(MaterialPropertyBlock destination)

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -21,7 +21,6 @@ namespace UnityEngine
         }
 
         private static bool IsNull(Object value) => value is null || value.destroyed;
-        public static implicit operator bool(Object value) => !IsNull(value);
         /// <summary>A destroyed object compares equal to null.</summary>
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -65,7 +64,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         internal bool IsPrefab => transform.root.gameObject.isPrefab;
 
@@ -190,7 +188,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform parent => parentTransform;
         public void SetParent(Transform value) => SetParent(value, true);
 
         public void SetParent(Transform value, bool worldPositionStays)
@@ -220,7 +218,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentTransform is null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
@@ -253,7 +250,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
@@ -311,7 +307,6 @@ namespace UnityEngine
     {
         internal readonly Type[] Types;
         public RequireComponent(Type type) { Types = new[] { type }; }
-        public RequireComponent(Type type, Type type2) { Types = new[] { type, type2 }; }
         public RequireComponent(Type type, Type type2, Type type3) { Types = new[] { type, type2, type3 }; }
     }
 
@@ -322,13 +317,12 @@ namespace UnityEngine
         public DefaultExecutionOrder(int order) { this.order = order; }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { BeforeSceneLoad, SubsystemRegistration }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public readonly RuntimeInitializeLoadType loadType;
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
 }

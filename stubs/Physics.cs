@@ -8,8 +8,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum ForceMode { Force, Impulse, VelocityChange }
+    public enum CollisionDetectionMode { ContinuousDynamic }
 
     public class Collider : Component
     {
@@ -45,13 +45,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override (Vector3, Vector3) Shape => (center, size * 0.5f);
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        internal override (Vector3, Vector3) Shape => (center, Vector3.one * radius);
     }
 
     public class CapsuleCollider : Collider
@@ -137,9 +130,8 @@ namespace UnityEngine
         private static Vector3 Change(Vector3 amount, ForceMode mode, float mass, float step) => mode switch
         {
             ForceMode.Impulse => amount / mass,
-            ForceMode.VelocityChange => amount,
             ForceMode.Force => amount * step / mass,
-            _ => amount * step,
+            _ => amount,
         };
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>

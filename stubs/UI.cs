@@ -7,8 +7,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum TextAnchor { MiddleLeft, MiddleCenter }
 
     public class Canvas : Behaviour
     {
@@ -40,6 +40,9 @@ namespace UnityEngine.UI
     }
 
     public class Image : Graphic { }
+
+    /// <summary>Lets its canvas take pointer clicks; the host's clicks go only through a canvas that has one.</summary>
+    public class GraphicRaycaster : Behaviour { }
 
     public class Text : Graphic
     {

@@ -40,12 +40,12 @@ public class CombatTests
     public void NothingInReachIsAMissAndLightObjectsArePushed()
     {
         Play.Start();
-        Play.Find<EnemyManager>("Roaming Worker").transform.position = new Vector3(30f, 0f, 30f);
-        GameObject crate = new GameObject("Crate", typeof(BoxCollider), typeof(Rigidbody));
-        crate.transform.position = new Vector3(0.3f, 1.6f, 3.4f);
+        EngineHost.MoveMouse(new Vector2(-225f, 0f));
+        Play.Frames(1);
         Bite.Once();
         Assert.Contains(Played("PlayerAttack"), c => c.name == "Bite Miss");
-        Assert.True(crate.GetComponent<Rigidbody>().linearVelocity.z > 0f);
+        Vector3 push = Play.Find<Rigidbody>("Barrel").linearVelocity;
+        Assert.True(push.x < 0f && push.z > 0f);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -41,8 +40,8 @@ internal static class Play
 
     public static void Hold(ButtonControl control, bool pressed = true) => EngineHost.SetPressed(control, pressed);
 
-    public static void Click(string name) =>
-        GameObject.Find(name).GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current));
+    /// <summary>Clicks as the mouse does, through the button's canvas raycaster.</summary>
+    public static void Click(string name) => Assert.True(Program.Click(name), "no button " + name);
 
     public static T Find<T>(string name) => GameObject.Find(name).GetComponent<T>();
 
