@@ -20,12 +20,15 @@ public class CombatTests
         Assert.Equal(50f, worker.CurrentHealth);
         Assert.Equal(116f, health.CurrentHealth);
         Assert.Contains(Played("PlayerAttack"), c => c.name == "Bite Hit");
+        Assert.Contains(Played("PlayerAttack"), c => c.name == "Bite Crunch");
     }
 
     [Fact]
     public void BitingACorpseTearsOffALimb()
     {
         Play.Start();
+        PlayerHealth health = Play.Player.GetComponent<PlayerHealth>();
+        health.TakeDamage(10f);
         EnemyManager worker = Play.Find<EnemyManager>("Roaming Worker");
         Limb head = worker.GetComponentInChildren<Limb>();
         worker.TakeDamage(500f);
@@ -33,7 +36,7 @@ public class CombatTests
         Bite.Once();
         Assert.True(head.IsDetached);
         Assert.Null(head.transform.parent);
-        Assert.Equal(0f, worker.CurrentHealth);
+        Assert.Equal(115f, health.CurrentHealth);
     }
 
     [Fact]

@@ -91,18 +91,30 @@ public class EnemyTests
     }
 
     [Fact]
-    public void SoldierTooCloseRetreatsAndOneOutsideItsRoomReturns()
+    public void SoldierTooCloseRetreats()
     {
         Play.Start();
         SoldierAI soldier = Play.Find<SoldierAI>("Soldier 1.1");
         StandBefore(soldier.transform, 4f);
         Play.Frames(2);
         Assert.Equal(SoldierAI.Behaviour.Retreat, soldier.State);
+    }
 
-        Play.Player.transform.position = new Vector3(-100f, 0f, -100f);
-        soldier.transform.position = new Vector3(0f, 0f, 60f);
-        Play.Seconds(10f);
-        Assert.True(Room(1).Contains(soldier.transform.position));
+    [Fact]
+    public void SoldierOutsideItsRoomIgnoresThePlayerAndChasesOnlyToTheRoomsEdge()
+    {
+        Play.Start();
+        SoldierAI soldier = Play.Find<SoldierAI>("Soldier 1.1");
+        // Just outside room 1's doorway, facing the player 10 m to the south.
+        soldier.transform.SetPositionAndRotation(new Vector3(0f, 0f, 27f), Quaternion.LookRotation(-Vector3.forward));
+        StandBefore(soldier.transform, 10f);
+        Play.Seconds(0.5f);
+        Assert.False(soldier.IsPlayerVisible);
+        Assert.Equal(0, soldier.ShotsFired);
+        Play.Seconds(2.5f);
+        Assert.Equal(SoldierAI.Behaviour.Approach, soldier.State);
+        // The room's south edge, 0.8 m inside its wall.
+        Assert.Equal(Scenes.RoomDistance - 5.2f, soldier.transform.position.z, 2);
     }
 
     [Fact]

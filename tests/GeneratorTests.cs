@@ -44,11 +44,6 @@ public class GeneratorTests
         Assert.True(Play.Find<PoweredCeilingLamp>("Lamp 2.1").IsPowered);
         Assert.Equal(15f, soldier.EffectiveVisionRange);
         Assert.Equal(1, Object.FindFirstObjectByType<GeneratorObjectives>().DestroyedCount);
-
-        Generator(1).TakeDamage(100f);
-        Assert.Equal(0f, Generator(1).CurrentHealth);
-        Play.Player.GetComponent<PlayerHealth>().TakeDamage(1000f);
-        Assert.Contains("Генераторы уничтожены: 1 / 4", Play.Screen());
     }
 
     [Fact]
@@ -73,6 +68,11 @@ public class GeneratorTests
         foreach (PoweredCeilingLamp lamp in Object.FindObjectsByType<PoweredCeilingLamp>(FindObjectsSortMode.None))
             Assert.True(lamp.IsPowered);
         Assert.True(Lit("Lamp 1.1"));
+
+        for (int room = 1; room <= 4; room++) Generator(room).TakeDamage(1000f);
+        Play.Click("Return to Menu");
+        Play.Frames(1);
+        Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
     }
 
     [Fact]

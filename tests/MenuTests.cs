@@ -68,5 +68,9 @@ public class MenuTests
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
         Assert.Contains("Игровая сцена недоступна", Play.Screen());
         Assert.True(Play.Find<Button>("Play").interactable);
+        Play.Click("Back");
+        Play.Frames(1);
+        Play.Click("Play");
+        Assert.True(Object.FindFirstObjectByType<NewGameMenu>().IsOpen);
     }
 }

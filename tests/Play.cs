@@ -13,12 +13,12 @@ internal static class Play
 {
     public const float Frame = 1f / 60f;
 
-    public static void Start(string scene = "SampleScene")
+    public static void Start(string scene = "SampleScene", bool devices = true)
     {
         UnityEngine.Random.InitState(1);
         Scenes.Register();
         EngineHost.Start(scene);
-        EngineHost.PlugInDevices();
+        if (devices) EngineHost.PlugInDevices();
         Frames(1);
     }
 

@@ -6,6 +6,19 @@ public class PlayerTests
 {
     private static FPSController Controller => Play.Player.GetComponent<FPSController>();
 
+    /// <summary>How far the player walks holding S for a second, and how many bites it starts holding the left button for 1.45 s.</summary>
+    private static (float walked, int bites) WalkAndBite()
+    {
+        Play.Hold(Keyboard.current.sKey);
+        Play.Seconds(1f);
+        Play.Hold(Keyboard.current.sKey, false);
+        int bites = 0;
+        Play.Player.GetComponent<PlayerAttack>().AttackStarted += () => bites++;
+        Play.Hold(Mouse.current.leftButton);
+        Play.Seconds(1.45f);
+        return (-Play.Player.transform.position.z, bites);
+    }
+
     [Fact]
     public void AbilitiesAndDifficultyTakeEffectInTheLevel()
     {
@@ -14,16 +27,17 @@ public class PlayerTests
         Assert.Equal(8, Object.FindObjectsByType<EnemyManager>(FindObjectsSortMode.None).Length - 9);
         foreach (SoldierSquad squad in Object.FindObjectsByType<SoldierSquad>(FindObjectsSortMode.None))
             Assert.Single(squad.GetComponentsInChildren<SoldierAI>());
+        var (walked, bites) = WalkAndBite();
 
         Play.Level(GameDifficulty.Hard, CreatureAbility.FastLegs);
         Assert.Equal(100f, Play.Player.GetComponent<PlayerHealth>().MaxHealth);
         Assert.Equal(9, Object.FindObjectsByType<EnemyManager>(FindObjectsSortMode.None).Length);
         foreach (SoldierSquad squad in Object.FindObjectsByType<SoldierSquad>(FindObjectsSortMode.None))
             Assert.Contains(squad.GetComponentsInChildren<SoldierAI>().Length, new[] { 4, 6 });
-        Assert.Equal(5.25f, Play.Get<float>(Controller, "walkSpeed"), 3);
-        Assert.Equal(3.15f, Play.Get<float>(Controller, "climbSpeed"), 3);
-        Assert.Equal(5.75f, Play.Get<float>(Play.Player.GetComponent<Leap>(), "dashDistance"), 3);
-        Assert.Equal(0.5f / 1.1f, Play.Get<float>(Play.Player.GetComponent<PlayerAttack>(), "attackCooldown"), 3);
+        // Fast Legs walks 5% farther and bites 10% faster: a fourth bite fits where Thick Shell's does not.
+        var (fastWalked, fastBites) = WalkAndBite();
+        Assert.Equal(walked * 1.05f, fastWalked, 3);
+        Assert.Equal(bites + 1, fastBites);
 
         Play.Level(GameDifficulty.Medium, CreatureAbility.Regenerator);
         Assert.Equal(4, Object.FindObjectsByType<EnemyManager>(FindObjectsSortMode.None).Length - 9);
@@ -89,7 +103,7 @@ public class PlayerTests
     [Fact]
     public void DebugStepMovesWithoutDevices()
     {
-        Play.Start();
+        Play.Start(devices: false);
         for (int i = 0; i < 30; i++) Controller.DebugStep(new Vector2(0f, 1f), Play.Frame);
         Assert.Equal(2.5f, Play.Player.transform.position.z, 1);
     }

@@ -40,9 +40,11 @@ public class RulesTests
     public void LateJumpPressIsBufferedUntilLanding()
     {
         Transform player = WalkOffALedge();
-        Play.Frames(11);
+        // 0.15 s after the edge: coyote time is over, so the press does not lift the falling player.
+        Play.Frames(9);
+        float before = player.position.y;
         Tap(Keyboard.current.spaceKey);
-        Assert.True(player.position.y < 0.95f);
+        Assert.True(player.position.y < before);
         Play.Seconds(0.5f);
         Assert.True(player.position.y > 0.3f);
     }
@@ -54,7 +56,8 @@ public class RulesTests
         Tap(Keyboard.current.spaceKey);
         Play.Frames(8);
         Tap(Keyboard.current.spaceKey);
-        Play.Seconds(1.5f);
+        // From the landing on, the early press must not jump.
+        for (int i = 0; i < 90 && player.position.y > 0.001f; i++) Play.Frames(1);
         float highest = 0f;
         for (int i = 0; i < 30; i++)
         {
@@ -94,7 +97,10 @@ public class RulesTests
         Assert.Equal(150f, generator.CurrentHealth);
         Assert.False(Play.Find<GeneratorZone>("Generator Room 2").IsAlerted);
         generator.TakeDamage(150f);
+        Play.Seconds(16f);
+        Assert.False(Play.Find<GeneratorZone>("Generator Room 2").IsAlerted);
         generator.TakeDamage(10f);
+        Assert.False(Play.Find<GeneratorZone>("Generator Room 2").IsAlerted);
         Assert.Equal(1, Object.FindFirstObjectByType<GeneratorObjectives>().DestroyedCount);
         Assert.False(Play.Player.GetComponent<VictoryScreen>().IsVisible);
     }

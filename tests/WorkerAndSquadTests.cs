@@ -72,15 +72,18 @@ public class WorkerAndSquadTests
     public void SquadPatrolsInFormationAndRegroupsAfterCombat()
     {
         Play.Start();
-        PlayerAt(new Vector3(-100f, 0f, -100f));
-        SoldierAI leader = Squad(2).Leader;
+        SoldierAI leader = Squad(2).Leader, follower = Squad(2).GetComponentsInChildren<SoldierAI>()[1];
         Vector3 start = leader.transform.position;
-        Play.Seconds(6f);
+        // The leader waits at its first waypoint; the follower stands in its slot behind and to the left.
+        Play.Seconds(5f);
         Assert.NotEqual(start, leader.transform.position);
+        Vector3 slot = leader.transform.position + leader.transform.rotation * new Vector3(-0.85f, 0f, -1.7f);
+        Assert.True(Vector3.Distance(slot, follower.transform.position) < 0.75f);
+
         Squad(2).AlertFromGenerator(leader.transform.position, Time.time + 1f);
         Assert.Equal(SoldierSquad.SquadState.Combat, Squad(2).State);
-        Play.Seconds(2f);
-        Assert.NotEqual(SoldierSquad.SquadState.Combat, Squad(2).State);
+        Play.Seconds(1.5f);
+        Assert.Equal(SoldierSquad.SquadState.Regroup, Squad(2).State);
         Play.Seconds(10f);
         Assert.Equal(SoldierSquad.SquadState.Patrol, Squad(2).State);
     }
