@@ -131,7 +131,7 @@ namespace UnityEngine
         {
             ForceMode.Impulse => amount / mass,
             ForceMode.Force => amount * step / mass,
-            _ => amount,
+            _ => amount, // VelocityChange adds as it is.
         };
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
