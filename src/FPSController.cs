@@ -701,7 +701,8 @@ public class FPSController : MonoBehaviour
         //  --=== 5. Применение движения ===--  //
         // Устанавливаем moveDirection так, чтобы так же как и в наземных движениях,
         // применить Move к CharacterController в ApplyFinalMovements().
-        moveDirection = moveDelta / Time.deltaTime;
+        // When deltaTime is 0 (pause), moveDelta is 0 as well, and the velocity is 0.
+        moveDirection = Time.deltaTime > 0f ? moveDelta / Time.deltaTime : Vector3.zero;
         
         // 6. Wall Jump (Обработка прыжка при прилипании)
         if (jumpPressed)

@@ -260,16 +260,16 @@ public class PlayerAttack : MonoBehaviour
             {
                 continue;
             }
-            // This lock is set before the corpse check, so the first visible enemy limits the
-            // remaining candidates even if it is a corpse without a limb.
-            if (crosshairTarget == null)
-            {
-                crosshairTarget = enemy;
-            }
             // У трупа подходят только конечности.
             if (enemy.IsDead() && limb == null)
             {
                 continue;
+            }
+            // The first visible candidate locks the target, so a corpse's body does not keep a
+            // living enemy out.
+            if (crosshairTarget == null)
+            {
+                crosshairTarget = enemy;
             }
 
             bool isBite = limb != null;

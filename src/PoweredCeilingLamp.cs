@@ -54,9 +54,9 @@ public class PoweredCeilingLamp : MonoBehaviour
     private void ApplyPower()
     {
         bool powered = IsPowered;
-        if (!powered && source != null) source.enabled = false;
         // With power on and no override applied, there is nothing to restore.
         if (powered && !emissionOverride) return;
+        if (source != null) source.enabled = powered;
 
         foreach (Renderer renderer in renderers)
         {

@@ -44,6 +44,12 @@ public class GeneratorTests
         Assert.True(Play.Find<PoweredCeilingLamp>("Lamp 2.1").IsPowered);
         Assert.Equal(15f, soldier.EffectiveVisionRange);
         Assert.Equal(1, Object.FindFirstObjectByType<GeneratorObjectives>().DestroyedCount);
+
+        // With no budget to switch it, a lamp relights by itself once power returns.
+        Object.FindFirstObjectByType<CeilingLightBudget>().Configure(new Light[0], Play.Player.transform);
+        Generator(1).enabled = false;
+        PoweredCeilingLamp.RefreshAll();
+        Assert.True(Lit("Lamp 1.1"));
     }
 
     [Fact]

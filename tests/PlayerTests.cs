@@ -79,6 +79,12 @@ public class PlayerTests
         Play.Seconds(0.8f);
         Assert.True(Controller.IsClimbing);
         Assert.True(player.position.y > 0.3f);
+        // A pause while clinging keeps the player where it is.
+        Vector3 clinging = player.position;
+        Time.timeScale = 0f;
+        Play.Frames(1);
+        Time.timeScale = 1f;
+        Assert.Equal(clinging, player.position);
 
         Play.Hold(Keyboard.current.spaceKey);
         Play.Frames(1);
