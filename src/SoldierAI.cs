@@ -4,38 +4,38 @@ using UnityEngine.AI;
 // Rifleman AI: default patrol and combat relocation, player-first targeting,
 // line-of-sight checks and visible gunfire.
 [DisallowMultipleComponent]
-[RequireComponent(typeof(UnityEngine.AI.NavMeshAgent))]
+[RequireComponent(typeof(NavMeshAgent))]
 public class SoldierAI : MonoBehaviour, IEnemyDamageable
 {
     public enum Behaviour { Patrol, Search, Approach, Retreat, Fire, Dead }
-    [HeaderAttribute("References")]
+    [Header("References")]
     [SerializeField] private Animator animator;
     [SerializeField] private Transform playerTransform;
     [SerializeField] private Transform muzzle;
     [SerializeField] private Material tracerMaterial;
-    [HeaderAttribute("Gunshot Audio")]
+    [Header("Gunshot Audio")]
     [SerializeField] private AudioSource gunshotSource;
     [SerializeField] private AudioClip[] gunshotClips;
     [SerializeField, Range(0f, 1f)] private float gunshotVolume = 0.8f;
-    [HeaderAttribute("Health")]
+    [Header("Health")]
     [SerializeField, Min(1f)] private float maxHealth = 100f;
     [SerializeField, Min(0f)] private float corpseLifetime = 180f;
     [SerializeField, Min(1f)] private float patrolRadius = 12f;
     [SerializeField, Min(.1f)] private float walkSpeed = 2f;
     [SerializeField, Min(.1f)] private float runSpeed = 4.5f;
     [SerializeField, Min(0f)] private float patrolPause = 2f;
-    [HeaderAttribute("Patrol")]
+    [Header("Patrol")]
     [Tooltip("Optional ordered route; otherwise patrol around the spawn point.")]
     [SerializeField] private Transform[] patrolPoints;
 
-    [HeaderAttribute("Detection")]
+    [Header("Detection")]
     [SerializeField, Min(1f)] private float visionRange = 30f;
     [SerializeField, Range(1f, 360f)] private float visionAngle = 130f;
     [SerializeField] private float eyeHeight = 1.6f;
     [SerializeField, Min(0f)] private float memoryDuration = 10f;
     [SerializeField] private LayerMask sightAndShotLayers = ~0;
 
-    [HeaderAttribute("Combat")]
+    [Header("Combat")]
     [SerializeField, Min(1f)] private float preferredDistance = 10f;
     [SerializeField, Min(.1f)] private float distanceTolerance = 2f;
     [SerializeField, Min(1f)] private float fireRange = 30f;
@@ -54,7 +54,7 @@ public class SoldierAI : MonoBehaviour, IEnemyDamageable
     private Vector3 patrolOrigin, lastSeenPosition;
     private float health, memoryUntil, shootAfter, nextShot, nextPath, pauseUntil;
     private int patrolIndex, animationHash, lastGunshot = -1;
-    private bool patrolDestination;
+    private bool hasPatrolDestination;
     private Vector3 lastSeenDirection;
     private bool reachedLastSeenPosition;
     private int searchAttempt;
@@ -389,14 +389,14 @@ public class SoldierAI : MonoBehaviour, IEnemyDamageable
         }
         agent.speed = walkSpeed;
         // A patrol leg ends on arrival or when the path is lost, followed by a patrolPause wait.
-        if (patrolDestination && !agent.pathPending &&
+        if (hasPatrolDestination && !agent.pathPending &&
             (!agent.hasPath || agent.remainingDistance <= .5f))
         {
-            patrolDestination = false;
+            hasPatrolDestination = false;
             pauseUntil = Time.time + patrolPause;
             StopMovement();
         }
-        if (patrolDestination || Time.time < pauseUntil || Time.time < nextPath)
+        if (hasPatrolDestination || Time.time < pauseUntil || Time.time < nextPath)
             return;
         nextPath = Time.time + 1f;
 
@@ -405,22 +405,22 @@ public class SoldierAI : MonoBehaviour, IEnemyDamageable
             // The index advances even when a point is null or unreachable, so that point is
             // skipped after the 1 s retry.
             Transform point = patrolPoints[patrolIndex++ % patrolPoints.Length];
-            if (point != null) patrolDestination = SetReachableDestination(point.position);
+            if (point != null) hasPatrolDestination = SetReachableDestination(point.position);
             return;
         }
         // Up to 8 random points in the patrol radius are tried, ignoring any within 2 m.
-        for (int attempts = 0; attempts < 8 && !patrolDestination; attempts++)
+        for (int attempts = 0; attempts < 8 && !hasPatrolDestination; attempts++)
         {
             Vector2 offset = Random.insideUnitCircle * patrolRadius;
             Vector3 candidate = patrolOrigin + new Vector3(offset.x, 0f, offset.y);
             if (Vector3.Distance(candidate, transform.position) > 2f)
-                patrolDestination = SetReachableDestination(candidate);
+                hasPatrolDestination = SetReachableDestination(candidate);
         }
     }
 
     void MoveTo(Vector3 target, float speed)
     {
-        patrolDestination = false;
+        hasPatrolDestination = false;
         if (!Navigable) return;
         agent.speed = speed;
         if (Time.time < nextPath) return;
@@ -461,7 +461,7 @@ public class SoldierAI : MonoBehaviour, IEnemyDamageable
 
     void FindRetreatPoint(Vector3 towardPlayer)
     {
-        patrolDestination = false;
+        hasPatrolDestination = false;
         nextPath = Time.time + repathInterval;
         if (!Navigable) return;
         agent.speed = runSpeed;
@@ -514,7 +514,7 @@ public class SoldierAI : MonoBehaviour, IEnemyDamageable
         State = state;
         // Any state change clears the repath throttle, so the new behaviour paths at once.
         nextPath = 0f;
-        patrolDestination = false;
+        hasPatrolDestination = false;
         if (state == Behaviour.Search)
         {
             reachedLastSeenPosition = false;
