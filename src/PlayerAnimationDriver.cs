@@ -27,11 +27,7 @@ public class PlayerAnimationDriver : MonoBehaviour
 
     private static readonly int IsMoving = Animator.StringToHash("IsMoving");
     private static readonly int Attack = Animator.StringToHash("Attack");
-    /// <summary>
-    /// The field is named Dash but holds the hash of the "Leap" trigger, so the controller
-    /// parameter must be called Leap.
-    /// </summary>
-    private static readonly int Dash = Animator.StringToHash("Leap");
+    private static readonly int LeapTrigger = Animator.StringToHash("Leap");
 
     private FPSController movement;
     private PlayerAttack attack;
@@ -84,7 +80,7 @@ public class PlayerAnimationDriver : MonoBehaviour
         // play a stale attack or leap.
         visualAnimator.SetBool(IsMoving, false);
         visualAnimator.ResetTrigger(Attack);
-        visualAnimator.ResetTrigger(Dash);
+        visualAnimator.ResetTrigger(LeapTrigger);
     }
 
     private void LateUpdate()
@@ -129,6 +125,6 @@ public class PlayerAnimationDriver : MonoBehaviour
         }
         // A pending Attack is reset so the swing does not fire after the leap ends.
         visualAnimator.ResetTrigger(Attack);
-        visualAnimator.SetTrigger(Dash);
+        visualAnimator.SetTrigger(LeapTrigger);
     }
 }
