@@ -246,8 +246,8 @@ public class FPSController : MonoBehaviour
     {
         // Normalized so diagonals are not faster: W and D together give length 1 rather than about
         // 1.41.
-        Vector3 worldSpace = (transform.forward * currentInput.y + transform.right * currentInput.x).normalized;
-        moveDirection = worldSpace * walkSpeed;
+        Vector3 inputDirection = (transform.forward * currentInput.y + transform.right * currentInput.x).normalized;
+        moveDirection = inputDirection * walkSpeed;
 
         HandleVerticalMovement();
     }
@@ -334,16 +334,16 @@ public class FPSController : MonoBehaviour
         {
             // Захватываем только если игрок двигается В СТЕНУ
             // Это предотвращает случайный захват при "евшении" стены за спину или при обходе угла
-            Vector3 moveDirNormalized = moveDirection;
-            moveDirNormalized.y = 0;
+            Vector3 horizontalMove = moveDirection;
+            horizontalMove.y = 0;
 
             // With no horizontal movement the direction test is skipped and any qualifying wall is
             // grabbed.
-            if (moveDirNormalized.sqrMagnitude > 0.0001f)
+            if (horizontalMove.sqrMagnitude > 0.0001f)
             {
                 // Если движение противоположно нормали (угол > 90 град) -> движемся в стену.
                 // 0.35 порог чувствительности (~110 градусов). Можно немного покрутить вокруг угла.
-                float dot = Vector3.Dot(moveDirNormalized.normalized, -hit.normal);
+                float dot = Vector3.Dot(horizontalMove.normalized, -hit.normal);
                 // The move must point within about 69.5° of straight into the wall, since
                 // acos(0.35) ≈ 69.5°.
                 if (dot < AttachDotThreshold) 
@@ -601,21 +601,21 @@ public class FPSController : MonoBehaviour
         // Only yaw is applied to the body in this class, so its forward is level. The projection
         // collapses only when facing a near-vertical wall straight on or straight away, and then
         // up along the wall is used.
-        Vector3 lastValidToward = Vector3.ProjectOnPlane(playerForward, climbNormal);
-        if (lastValidToward.sqrMagnitude < 0.01f)
+        Vector3 bodyForwardOnPlane = Vector3.ProjectOnPlane(playerForward, climbNormal);
+        if (bodyForwardOnPlane.sqrMagnitude < 0.01f)
         {
             // Вырожденный случай (персонаж смотрел вдоль самой нормали — очень круто):
             // подставляем ближайший допустимый горизонтальный вектор
-            lastValidToward = Vector3.ProjectOnPlane(Vector3.up, climbNormal);
+            bodyForwardOnPlane = Vector3.ProjectOnPlane(Vector3.up, climbNormal);
         }
-        lastValidToward.Normalize();
+        bodyForwardOnPlane.Normalize();
 
         // Стабилизация: как камера смотрит вдоль норали
         Vector3 cameraForwardOnPlane = Vector3.ProjectOnPlane(cameraForward, climbNormal);
         // Kept on the camera's side so forward input does not reverse.
-        if (Vector3.Dot(lastValidToward, cameraForwardOnPlane) < 0f)
+        if (Vector3.Dot(bodyForwardOnPlane, cameraForwardOnPlane) < 0f)
         {
-            lastValidToward = -lastValidToward; // "Вперёд" остаётся вперёд
+            bodyForwardOnPlane = -bodyForwardOnPlane; // "Вперёд" остаётся вперёд
         }
 
         // Защита от вертикальной камеры: где камера вперед почти параллельна нормали, мы выводим
@@ -624,8 +624,8 @@ public class FPSController : MonoBehaviour
         // verticalFade is 0 once the camera's projection on the surface reaches 0.4 and 1 when it
         // is zero. At 0.2, forward is an even mix of camera and body directions.
         Vector3 forwardSource = cameraForwardOnPlane.sqrMagnitude > 0.0001f
-            ? Vector3.Lerp(cameraForwardOnPlane.normalized, lastValidToward, verticalFade).normalized
-            : lastValidToward;
+            ? Vector3.Lerp(cameraForwardOnPlane.normalized, bodyForwardOnPlane, verticalFade).normalized
+            : bodyForwardOnPlane;
 
         Vector3 rightDir = Vector3.Cross(climbNormal, forwardSource).normalized;
         // Flipped to match the camera's right so D always moves toward screen right.
@@ -900,19 +900,19 @@ public class FPSController : MonoBehaviour
         }
 
         // 2. Вертикальный щуп (Вверх)
-        Vector3 upUp = center + Vector3.up * (characterController.height * 0.5f + size * 0.5f);
-        Vector3 ceilTarget = upUp + Vector3.up * ceilingRange;
+        Vector3 ceilStart = center + Vector3.up * (characterController.height * 0.5f + size * 0.5f);
+        Vector3 ceilTarget = ceilStart + Vector3.up * ceilingRange;
         
         Gizmos.color = Color.magenta;
-        Gizmos.DrawLine(upUp, ceilTarget);
+        Gizmos.DrawLine(ceilStart, ceilTarget);
         Gizmos.DrawWireSphere(ceilTarget, size);
 
         // 3. Вертикальный щуп (Вниз)
-        Vector3 downDown = center - Vector3.up * (characterController.height * 0.5f + size * 0.5f);
-        Vector3 floorTarget = downDown + Vector3.down * groundRange;
+        Vector3 floorStart = center - Vector3.up * (characterController.height * 0.5f + size * 0.5f);
+        Vector3 floorTarget = floorStart + Vector3.down * groundRange;
         
         Gizmos.color = Color.yellow;
-        Gizmos.DrawLine(downDown, floorTarget);
+        Gizmos.DrawLine(floorStart, floorTarget);
         Gizmos.DrawWireSphere(floorTarget, size);
     }
 
