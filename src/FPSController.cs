@@ -809,7 +809,7 @@ public class FPSController : MonoBehaviour
         if (isClimbing)
         {
             DetachFromSurface();
-            verticalVelocity = -2.0f;
+            verticalVelocity = GroundedStickVelocity;
         }
     }
 
