@@ -377,10 +377,10 @@ public class EnemyManager : MonoBehaviour, IEnemyDamageable
 
     private void SetRandomDestination()
     {
-        Vector3 randomDirection = UnityEngine.Random.insideUnitSphere * wanderRadius + transform.position;
+        Vector3 randomPoint = UnityEngine.Random.insideUnitSphere * wanderRadius + transform.position;
 
         // insideUnitSphere also offsets vertically, and the sample radius absorbs that offset.
-        if (NavMesh.SamplePosition(randomDirection, out NavMeshHit hit, wanderRadius, NavMesh.AllAreas))
+        if (NavMesh.SamplePosition(randomPoint, out NavMeshHit hit, wanderRadius, NavMesh.AllAreas))
         {
             currentDestination = hit.position;
             navMeshAgent.SetDestination(currentDestination);

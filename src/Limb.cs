@@ -225,21 +225,21 @@ public class Limb : MonoBehaviour
         SkinnedMeshRenderer[] renderers =
             ownerRoot.GetComponentsInChildren<SkinnedMeshRenderer>(true);
 
-        foreach (SkinnedMeshRenderer sk in renderers)
+        foreach (SkinnedMeshRenderer skinnedRenderer in renderers)
         {
-            if (sk.sharedMesh == null)
+            if (skinnedRenderer.sharedMesh == null)
                 continue;
 
             // Bindposes are indexed in the same order as bones, so the bone index selects this
             // limb's bindpose.
-            int bi = System.Array.IndexOf(sk.bones, transform);
-            Matrix4x4[] bindposes = sk.sharedMesh.bindposes;
+            int boneIndex = System.Array.IndexOf(skinnedRenderer.bones, transform);
+            Matrix4x4[] bindposes = skinnedRenderer.sharedMesh.bindposes;
 
-            if (bi < 0 || bi >= bindposes.Length)
+            if (boneIndex < 0 || boneIndex >= bindposes.Length)
                 continue;
 
             // Столбец 3 матрицы — мировая позиция.
-            Matrix4x4 bindWorld = transform.localToWorldMatrix * bindposes[bi];
+            Matrix4x4 bindWorld = transform.localToWorldMatrix * bindposes[boneIndex];
             Vector4 c3 = bindWorld.GetColumn(3);
             Vector3 worldPose = new Vector3(c3.x, c3.y, c3.z);
 
